@@ -26,6 +26,7 @@ public static class Program {
         List<Tweak> catalog = LoadCatalog();
         while (true) {
             DiscordAuth auth;
+            Theme.Apply(new AppearanceSettings());
             using (DiscordLoginForm login = new DiscordLoginForm(root, Brand)) {
                 if (login.ShowDialog() != DialogResult.OK) return 0;
                 auth = login.Auth;
