@@ -70,8 +70,9 @@ public static class Backdrop {
         // across panels.
         Point offset = f.PointToClient(c.PointToScreen(Point.Empty));
         g.DrawImage(entry.Frame, c.ClientRectangle, new Rectangle(offset, c.ClientSize), GraphicsUnit.Pixel);
-        // Configurable dimming overlay over the user's chosen background.
-        shade = (int)(Theme.Dim * 2.55);
+        // Configurable dimming overlay over the user's chosen background, stacked with the
+        // control's own shade as one fill.
+        shade = 255 - (255 - shade) * (100 - Theme.Dim) / 100;
         if (shade > 0) using (SolidBrush dim = new SolidBrush(Color.FromArgb(shade, Theme.Bg))) g.FillRectangle(dim, c.ClientRectangle);
     }
 }
