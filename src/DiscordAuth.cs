@@ -190,7 +190,7 @@ namespace DallaRio
                 catch{}
             }
             token=null;User=null;
-            TouchSignOut.Clear(tokenPath);
+            SessionFile.Clear(tokenPath);
         }
         public void Dispose(){}
     }

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace DallaRio {
-public static class TouchSignOut {
+public static class SessionFile {
     // Removes the saved session and a staged copy that an interrupted sign-in left beside it.
     public static void Clear(string path) {
         if (File.Exists(path)) File.Delete(path);
