@@ -84,7 +84,6 @@ namespace DallaRio
         {
             CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             CancellationTokenRegistration registration = default(CancellationTokenRegistration);
-            HttpWebResponse stale;
             HttpWebResponse response = null;
             StreamReader stream = null;
             try
@@ -107,7 +106,7 @@ namespace DallaRio
                     using(Stream body=await request.GetRequestStreamAsync()) await body.WriteAsync(data,0,data.Length,deadline.Token);
                 }
                 try{response=(HttpWebResponse)await request.GetResponseAsync();}
-                catch(WebException ex){stale=ex.Response as HttpWebResponse;if(stale==null)throw;response=stale;}
+                catch(WebException ex){response=ex.Response as HttpWebResponse;if(response==null)throw;}
                 stream=new StreamReader(response.GetResponseStream(),Encoding.UTF8);
                 string value=await stream.ReadToEndAsync();
                 return new JavaScriptSerializer().Deserialize<DiscordResponse>(value);

@@ -231,8 +231,8 @@ namespace DallaRio
                 }
                 store.Register("seltanor", "test-password-seltanor");
                 var savedAppearance = new AppearanceSettings { sidebarWidth = 280, accent = Color.Red.ToArgb() };
-                // An appearance file with a red accent is saved for a non-Premium account; line
-                // 180 expects it to be ignored and the default accent used.
+                // An appearance file with a red accent is saved for a non-Premium account; the
+                // check below expects it to be ignored and the default accent used.
                 Json.Write(store.ProfilePath + ".appearance.json", savedAppearance);
                 using (var form = new MainForm(store, engine, Program.Brand, "seltanor", true, null))
                 {
